@@ -36,6 +36,8 @@ public sealed class UpdateManifest
 /// </summary>
 public sealed class UpdaterLocalConfig
 {
+    public const string FileName = "updater.json";
+
     /// <summary>Stable identifier for the product this updater belongs to.</summary>
     public string ProductId { get; set; } = "";
 
