@@ -41,13 +41,13 @@ public static class ThemeHelpers
 		if (!KeepFore.TryGetValue(c, out _)) KeepFore.Add(c, c);
 	}
 
-	public static void UseFont(Control c, Font font)
+	public static void UseFont(this Control c, Font font)
 	{
 		c.Font = font;
 		PreserveFont(c);
 	}
 
-	public static void UseFore(Control c, Color color)
+	public static void UseFore(this Control c, Color color)
 	{
 		c.ForeColor = color;
 		PreserveFore(c);
