@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using ZALVETIA.Installer.Core.Models;
 using ZALVETIA.Installer.Core.Services;
+using ZALVETIA.Installer.Core.Util;
 using ZALVETIA.Installer.UI;
 
 namespace ZALVETIA.Installer.Engine;
@@ -391,7 +392,7 @@ public sealed class WizardForm : Form {
     private static WizardButton MakeButton(string text, bool primary) {
         return new WizardButton {
             Text = text,
-            Role = primary ? WizardButtonRole.Primary : WizardButtonRole.Secondary,
+            Role = primary ? WizardButtonRole.Primary : WizardButtonRole.Ghost,
             Size = new Size(primary ? 136 : 112, HeaderSubtitleH),
         };
     }
@@ -678,10 +679,10 @@ public sealed class WizardForm : Form {
         var items = new List<WizardStepItem>(_pages.Count);
         for (int i = 0; i < _pages.Count; i++) {
             var state = i == _pageIndex
-                ? WizardStepState.Active
+                ? WizardStepState.Current
                 : i < _pageIndex
                     ? WizardStepState.Done
-                    : WizardStepState.Pending;
+                    : WizardStepState.Upcoming;
             bool reachable = !active && i < _pageIndex && _pages[i] != WizardPage.Progress;
             items.Add(new WizardStepItem(StepLabel(_pages[i]), state, reachable));
         }
@@ -910,7 +911,7 @@ public sealed class WizardForm : Form {
             Detail = S("Instala só na conta atual.", "Installs for the current account only."),
             Dock = DockStyle.Top,
             Height = 104,
-            Selected = _scope == InstallScope.User,
+            Selected = _scope == InstallScope.PerUser,
         };
         var lane = new Panel { Dock = DockStyle.Top, Height = 12, BackColor = WizardTheme.Canvas };
         var machine = new WizardChoice {
@@ -920,17 +921,17 @@ public sealed class WizardForm : Form {
                 "Requires an administrator. Available to every account on this PC."),
             Dock = DockStyle.Top,
             Height = 104,
-            Selected = _scope == InstallScope.Machine,
+            Selected = _scope == InstallScope.PerMachine,
         };
 
         machine.Click += (_, _) => {
-            _scope = InstallScope.Machine;
+            _scope = InstallScope.PerMachine;
             machine.Selected = true;
             user.Selected = false;
             RefreshInstallDirFromScope();
         };
         user.Click += (_, _) => {
-            _scope = InstallScope.User;
+            _scope = InstallScope.PerUser;
             user.Selected = true;
             machine.Selected = false;
             RefreshInstallDirFromScope();
@@ -968,7 +969,6 @@ public sealed class WizardForm : Form {
         browse.Click += (_, _) => {
             using var dlg = new FolderBrowserDialog {
                 Description = S("Escolher a pasta de instalação", "Choose the install folder"),
-                UseDescriptionForTitle = true,
                 SelectedPath = Directory.Exists(_installDir) ? _installDir : "",
             };
             if (dlg.ShowDialog(this) == DialogResult.OK) {
@@ -1280,11 +1280,11 @@ public sealed class WizardForm : Form {
             }
 
             bool manifestRequiresAdmin = _manifest.Build?.RequireAdmin ?? true;
-            bool needsElevation = (_scope == InstallScope.Machine || manifestRequiresAdmin)
+            bool needsElevation = (_scope == InstallScope.PerMachine || manifestRequiresAdmin)
                                   && !ElevationHelper.IsAdministrator();
             if (!_args.Uninstall && needsElevation) {
                 var retryArgs = new List<string> {
-                    _scope == InstallScope.Machine ? "/scope=machine" : "/scope=user",
+                    _scope == InstallScope.PerMachine ? "/scope=machine" : "/scope=user",
                     "/dir=" + _installDir,
                 };
                 if (!string.IsNullOrWhiteSpace(_args.LogPath))
@@ -1304,7 +1304,7 @@ public sealed class WizardForm : Form {
                     return;
                 }
 
-                string adminMsg = _scope == InstallScope.Machine
+                string adminMsg = _scope == InstallScope.PerMachine
                     ? (IsUpdate
                         ? S("São necessários privilégios de administrador para atualizar para todos os utilizadores.",
                             "Administrator privileges are required to update for all users.")
