@@ -23,7 +23,7 @@ public class EngineTests
     }
 
     [Fact]
-    public void Loading_FailsWithoutAPackage()
+    public void Loading_FailsWithoutAPackageAndFindsAContentFolderBesideTheExe()
     {
         using var package = new TestPackage();
         var (code, output) = TestPackage.Engine(package.Root, "/quiet", "/content=" + Path.Combine(package.Root, "missing"));
@@ -36,6 +36,11 @@ public class EngineTests
         (code, output) = TestPackage.Run(lone, Path.GetDirectoryName(lone)!, "/quiet");
         Assert.Equal(1, code);
         Assert.Contains("No installer package footer found", output);
+
+        // A content folder next to the exe is the package.
+        ManifestBuilder.BuildStaging(package.Project, Path.Combine(Path.GetDirectoryName(lone)!, "content"));
+        Assert.Equal(0, TestPackage.Run(lone, package.Root, "/quiet", "/scope=user", "/dir=" + package.InstallDir).Code);
+        Assert.True(File.Exists(Path.Combine(package.InstallDir, "app.txt")));
     }
 
     [Fact]
@@ -64,8 +69,8 @@ public class EngineTests
         Assert.True(code == 0, output);
         Assert.Equal("guide", File.ReadAllText(Path.Combine(package.InstallDir, "docs", "guide.txt")));
         Assert.Contains("Quiet mode finished with exit code 0", File.ReadAllText(log));
-        Assert.Empty(Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "CS.Installer"), "pkg-*")
-            .Where(d => Directory.GetCreationTimeUtc(d) > DateTime.UtcNow.AddMinutes(-1)));
+        Assert.DoesNotContain(Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "CS.Installer"), "pkg-*"),
+            d => Directory.GetCreationTimeUtc(d) > DateTime.UtcNow.AddMinutes(-1));
     }
 
     [Fact]

@@ -49,7 +49,7 @@ public class SectionTests
         using (var kept = Registry.CurrentUser.OpenSubKey(parent)!)
         {
             Assert.Equal("yes", kept.GetValue("keep"));
-            Assert.Empty(kept.GetSubKeyNames().Where(n => key.Contains(n)));
+            Assert.DoesNotContain(kept.GetSubKeyNames(), n => key.Contains(n));
         }
 
         Registry.CurrentUser.DeleteSubKeyTree(parent);

@@ -40,6 +40,8 @@ public class UiTests
     [Fact]
     public void Splash_ShowsThePlaceholderAndClosesItselfAfterFourToSevenSeconds()
     {
+        Assert.Subset(new HashSet<string>(typeof(SplashForm).Assembly.GetManifestResourceNames()),
+            new HashSet<string> { "CS.Installer.UI.Logo_cAS_Black_Transparent.png", "CS.Installer.UI.Symbol_cAS_Transparent.png" });
         var watch = Stopwatch.StartNew();
         using (var splash = new SplashForm("ZALVETIA Sample"))
         {

@@ -19,7 +19,7 @@ public sealed partial class InstallerService
 
     /// <summary>Expands [Token]s; text without a token is kept as it is (arguments keep their slashes).</summary>
     private string? ExpandTokens(string? text) =>
-        string.IsNullOrEmpty(text) || !text!.Contains('[') ? text : _resolver.Expand(text);
+        text is null || !text.Contains('[') ? text : _resolver.Expand(text);
 
     private static RegistryKey Hive(RegistryRoot root) => root switch
     {
