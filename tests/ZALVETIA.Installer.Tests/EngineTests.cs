@@ -109,6 +109,7 @@ public class EngineTests
         var key = @"Software\ZALVETIA.Tests\" + Guid.NewGuid().ToString("N");
         package.Project.Registry.Add(new RegistryKeyEntry { Root = RegistryRoot.HKCU, Key = key, Values = { new RegistryValueEntry { Name = "Dir", Data = "[APPDIR]" } } });
         package.Project.Shortcuts.Add(new ShortcutEntry { Name = package.Project.Product.Name, Target = "[APPDIR]app.txt", Args = "/open", Location = ShortcutLocation.Desktop });
+        package.Project.Updater.Enabled = true;
         package.Stage();
         var log = Path.Combine(package.Root, "install.log");
 
@@ -117,6 +118,7 @@ public class EngineTests
         Assert.True(code == 0, output + File.ReadAllText(log));
         Assert.Equal("app", File.ReadAllText(Path.Combine(package.InstallDir, "app.txt")));
         Assert.True(Directory.Exists(Path.Combine(package.InstallDir, "logs")));
+        Assert.True(File.Exists(Path.Combine(package.InstallDir, "updater", "updater.json")));
         Assert.Equal(package.InstallDir + "/", TestPackage.RegistryValue(key, "Dir")!.ToString()!.Replace('\\', '/'));
         var lnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), package.Project.Product.Name + ".lnk");
         Assert.Contains("Arguments=/open", File.ReadAllText(lnk));
