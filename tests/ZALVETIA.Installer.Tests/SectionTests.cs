@@ -123,7 +123,7 @@ public class SectionTests
         prerequisite.Stage();
         using var package = new TestPackage();
         using var server = new FileServer(TestPackage.EngineExe);
-        var detect = @"Software\ZALVETIA.Tests\" + Guid.NewGuid().ToString("N");
+        var detect = @"Software\ZALVETIA.Tests-" + Guid.NewGuid().ToString("N");
         package.Project.Prerequisites.Add(new PrerequisiteEntry
         {
             DisplayName = "Test runtime", DownloadUrl = server.Url + "Setup.exe", DetectRegistryKey = @"HKCU\" + detect, DetectRegistryValue = "Version",
