@@ -134,6 +134,8 @@ public sealed partial class InstallerService
         }
     }
 
+    private static string ArpEntry(Guid productCode) => ArpKey + productCode.ToString("B").ToUpperInvariant();
+
     private static RegistryKey Hive(InstallScope scope) => scope == InstallScope.PerMachine ? Registry.LocalMachine : Registry.CurrentUser;
 
     private void Install(bool repair)
@@ -271,7 +273,7 @@ public sealed partial class InstallerService
 
         var uninstall = $"\"{uninstaller}\" /uninstall /content=\"{content}\"";
         var icon = Path.Combine(content, PackageConstants.AssetsFolder, PackageConstants.IconFileName);
-        using var key = Hive(_record.Scope).CreateSubKey(ArpKey + product.ProductCode.ToString("B").ToUpperInvariant());
+        using var key = Hive(_record.Scope).CreateSubKey(ArpEntry(product.ProductCode));
         key.SetValue("DisplayName", product.Name);
         key.SetValue("DisplayVersion", product.Version);
         key.SetValue("Publisher", product.Manufacturer);
@@ -323,7 +325,7 @@ public sealed partial class InstallerService
             }
         }
 
-        Hive(installed.Scope).DeleteSubKeyTree(ArpKey + installed.ProductCode.ToString("B").ToUpperInvariant(), false);
+        Hive(installed.Scope).DeleteSubKeyTree(ArpEntry(installed.ProductCode), false);
         RunActions(installed.UninstallActions.Where(a => a.When == CustomActionWhen.AfterUninstall));
         try
         {
