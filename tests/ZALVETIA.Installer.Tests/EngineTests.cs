@@ -127,12 +127,20 @@ public class EngineTests
         var exe = uninstall.Substring(1, uninstall.IndexOf('"', 1) - 1);
         Assert.Equal(PackageConstants.UninstallerFileName, Path.GetFileName(exe));
 
-        // Add/Remove Programs starts the cached uninstaller; it goes on from a copy in %TEMP%.
-        using (var cached = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, uninstall.Substring(exe.Length + 2)) { UseShellExecute = false })!)
+        void RunCached(string arguments)
         {
+            using var cached = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, arguments) { UseShellExecute = false })!;
             Assert.True(cached.WaitForExit(60000));
             Assert.Equal(0, cached.ExitCode);
         }
+
+        // Repair from the entry copies from the package cached in the data folder.
+        File.Delete(Path.Combine(package.InstallDir, "app.txt"));
+        RunCached(uninstall.Substring(exe.Length + 2).Replace("/uninstall", "/repair"));
+        Assert.Equal("app", File.ReadAllText(Path.Combine(package.InstallDir, "app.txt")));
+
+        // Add/Remove Programs starts the cached uninstaller; it goes on from a copy in %TEMP%.
+        RunCached(uninstall.Substring(exe.Length + 2));
 
         for (var wait = 0; wait < 600 && package.Installed != null; wait++)
         {

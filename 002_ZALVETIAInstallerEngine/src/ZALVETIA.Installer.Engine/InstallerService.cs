@@ -260,13 +260,8 @@ public sealed partial class InstallerService
 
         if (!SamePath(_contentDir, content))
         {
-            File.WriteAllText(Path.Combine(content, PackageConstants.ManifestFileName), JsonSerializer.Serialize(_manifest, JsonOptions.Default));
-            var assets = Path.Combine(_contentDir, PackageConstants.AssetsFolder);
-            foreach (var asset in Directory.Exists(assets) ? Directory.GetFiles(assets) : [])
-            {
-                Directory.CreateDirectory(Path.Combine(content, PackageConstants.AssetsFolder));
-                File.Copy(asset, Path.Combine(content, PackageConstants.AssetsFolder, Path.GetFileName(asset)), true);
-            }
+            // The whole package stays here: Repair from this entry copies from it, and a Setup.exe's unpacked copy is deleted.
+            ManifestBuilder.CopyDirectory(_contentDir, content);
         }
 
         File.WriteAllText(Path.Combine(dataDir, LogFileName), JsonSerializer.Serialize(_record, JsonOptions.Default));
