@@ -92,15 +92,16 @@ public class SectionTests
     public void CustomActions_RunAtTheirPointsThroughCmdAndPowerShell()
     {
         using var package = WithHook(out var marker);
-        foreach (var (when, type) in new[] { (CustomActionWhen.AfterInstall, CustomActionType.Batch), (CustomActionWhen.BeforeUninstall, CustomActionType.PowerShell) })
+        // A token beside a /switch: only the token is replaced.
+        foreach (var (when, type, first) in new[] { (CustomActionWhen.AfterInstall, CustomActionType.Batch, "/V=[ProductVersion]"), (CustomActionWhen.BeforeUninstall, CustomActionType.PowerShell, "BeforeUninstall") })
         {
-            package.Project.CustomActions.Add(new CustomActionEntry { Id = when.ToString(), When = when, Type = type, Path = "[APPDIR]hook.cmd", Args = $"{when} {marker} 0" });
+            package.Project.CustomActions.Add(new CustomActionEntry { Id = when.ToString(), When = when, Type = type, Path = "[APPDIR]hook.cmd", Args = $"{first} {marker} 0" });
         }
 
         package.Ok();
-        Assert.Equal(["AfterInstall"], File.ReadAllLines(marker));
+        Assert.Equal(["/V=" + package.Project.Product.Version], File.ReadAllLines(marker));
         package.Ok("/uninstall");
-        Assert.Equal(["AfterInstall", "BeforeUninstall"], File.ReadAllLines(marker));
+        Assert.Equal(["/V=" + package.Project.Product.Version, "BeforeUninstall"], File.ReadAllLines(marker));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using ZALVETIA.Installer.Core.Models;
 using ZALVETIA.Installer.Core.Services;
@@ -17,9 +18,11 @@ public sealed partial class InstallerService
         ["HKU"] = RegistryRoot.HKU, ["HKEY_USERS"] = RegistryRoot.HKU,
     };
 
-    /// <summary>Expands [Token]s; text without a token is kept as it is (arguments keep their slashes).</summary>
-    private string? ExpandTokens(string? text) =>
-        text is null || !text.Contains('[') ? text : _resolver.Expand(text);
+    private static readonly Regex TokenPattern = new(@"\[(?<name>[^\]]+)\]");
+
+    /// <summary>Replaces only the [Token]s; every other character stays as written (arguments and URLs keep their slashes).</summary>
+    private string? ExpandTokens(string? text) => text is null ? null
+        : TokenPattern.Replace(text, m => _resolver.Tokens.TryGetValue(m.Groups["name"].Value, out var value) ? value : m.Value);
 
     private static RegistryKey Hive(RegistryRoot root) => root switch
     {
