@@ -125,6 +125,7 @@ public class EngineTests
         Assert.Equal(InstallScope.PerUser, package.Installed!.Scope);
         var uninstall = Arp(package.Project.Product.ProductCode, "QuietUninstallString")!.ToString()!;
         var exe = uninstall.Substring(1, uninstall.IndexOf('"', 1) - 1);
+        var switches = uninstall.Substring(exe.Length + 2);
         Assert.Equal(PackageConstants.UninstallerFileName, Path.GetFileName(exe));
 
         void RunCached(string arguments)
@@ -136,11 +137,11 @@ public class EngineTests
 
         // Repair from the entry copies from the package cached in the data folder.
         File.Delete(Path.Combine(package.InstallDir, "app.txt"));
-        RunCached(uninstall.Substring(exe.Length + 2).Replace("/uninstall", "/repair"));
+        RunCached(switches.Replace("/uninstall", "/repair"));
         Assert.Equal("app", File.ReadAllText(Path.Combine(package.InstallDir, "app.txt")));
 
         // Add/Remove Programs starts the cached uninstaller; it goes on from a copy in %TEMP%.
-        RunCached(uninstall.Substring(exe.Length + 2));
+        RunCached(switches);
 
         for (var wait = 0; wait < 600 && package.Installed != null; wait++)
         {
