@@ -93,6 +93,7 @@ public class CoreTests
         var user = new PathResolver(product, InstallScope.PerUser);
         Assert.Equal(localAppData + "/Programs/Acme/My App/", N(user.Expand("[APPDIR]")));
         Assert.NotEqual(user.Expand("[ProgramFiles64Folder]"), new PathResolver(product, InstallScope.PerMachine).Expand("[ProgramFiles64Folder]"));
+        Assert.Equal(user.Expand("[ProgramFiles64Folder]"), user.Expand("[ProgramFilesFolder]"));
 
         var resolver = new PathResolver(product, InstallScope.PerUser, "/opt/first");
         Assert.Equal("/opt/first/", N(resolver.Expand("[APPDIR]")));
@@ -117,6 +118,8 @@ public class CoreTests
         Assert.True(ProductIdentity.ShouldRegenerateProductCode("1.0.0", "1.1.0"));
         Assert.False(ProductIdentity.ShouldRegenerateProductCode("1.0.0", " 1.0.0 "));
         Assert.False(ProductIdentity.ShouldRegenerateProductCode("1.0.0", ""));
+        Assert.Equal(StudioProductIdentity.ProductCode("1.0.0"), StudioProductIdentity.ProductCode(" 1.0.0 "));
+        Assert.NotEqual(StudioProductIdentity.ProductCode("1.0.0"), StudioProductIdentity.ProductCode("1.1.0"));
     }
 
     [Fact]

@@ -33,6 +33,7 @@ public sealed class PathResolver
         if (scope == InstallScope.PerUser)
         {
             programFiles = Path.Combine(localAppData, "Programs");
+            programFilesX86 = programFiles;
         }
 
         Set("ProgramFiles64Folder", AppendSep(programFiles));
