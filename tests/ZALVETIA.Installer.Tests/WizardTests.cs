@@ -43,6 +43,7 @@ public class WizardTests
     {
         using var package = new TestPackage();
         package.Project.Product.AllowScopeChoice = true;
+        File.WriteAllText(Path.Combine(package.Root, "eula.txt"), @"{\rtf1\ansi {\b Terms} of the test package.\par}");
         using var log = new InstallerLogger(package.LogPath);
         using (var fresh = Open(package, log))
         {
@@ -50,6 +51,7 @@ public class WizardTests
             Assert.False(Field<Panel>(fresh, "_termsHost").Visible);
             Next(fresh);
             Assert.Equal("Eula", Page(fresh));
+            Assert.Equal("Terms of the test package.", All(fresh).OfType<TextBox>().Single().Text.Trim());
             Assert.False(Field<Button>(fresh, "_btnNext").Enabled);
             All(fresh).OfType<WizardCheck>().Single().Checked = true;
             Assert.True(Field<Button>(fresh, "_btnNext").Enabled);
@@ -69,8 +71,11 @@ public class WizardTests
         using var package = new TestPackage();
         package.Project.Product.AllowScopeChoice = true;
         package.Project.Ui.ShowInstallPath = false;
+        // Without /dir= the root's own target is the install folder, whichever type is chosen.
+        package.Project.Files.Roots[0].Target = package.InstallDir;
         using var log = new InstallerLogger(package.LogPath);
-        using var wizard = Open(package, log);
+        using var wizard = new WizardForm(package.Stage(), package.Content, TestPackage.EngineExe, InstallArgs.Parse(["/lang=en"]), log);
+        wizard.Show();
 
         Next(wizard);
         All(wizard).OfType<WizardCheck>().Single().Checked = true;
@@ -102,12 +107,18 @@ public class WizardTests
     public void Maintenance_UninstallRemovesTheInstall()
     {
         using var package = new TestPackage();
+        File.WriteAllText(Path.Combine(package.Root, "src", "wait.cmd"), "sleep 2\n");
+        package.Project.Files.Roots[0].Entries.Add(new Core.Models.FileEntry { Source = "src/wait.cmd" });
+        package.Project.CustomActions.Add(new Core.Models.CustomActionEntry { Id = "wait", When = Core.Models.CustomActionWhen.BeforeUninstall, Type = Core.Models.CustomActionType.Batch, Path = "[APPDIR]wait.cmd" });
         package.Ok();
         using var log = new InstallerLogger(package.LogPath);
         using var wizard = Open(package, log);
 
         All(wizard).OfType<WizardChoice>().Single(c => c.Title == "Uninstall").PerformClick();
         Assert.Equal("Progress", Page(wizard));
+        // Closing while the uninstall runs leaves the window open, without a question.
+        wizard.Close();
+        Assert.True(wizard.Visible);
         PumpUntil(() => Page(wizard) == "Finished");
 
         Assert.Null(package.Installed);

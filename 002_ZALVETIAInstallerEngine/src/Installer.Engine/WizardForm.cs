@@ -374,6 +374,9 @@ public sealed class WizardForm : Form {
     private bool ConfirmCancelInstall() {
         if (_workFinished || _closeConfirmed)
             return true;
+        // The running install or uninstall cannot be stopped (Cancel is disabled on this page): the window stays until it ends.
+        if (_pages[_pageIndex] == WizardPage.Progress)
+            return false;
         string caption = Text;
         string message = IsUpdate
             ? S("Tem a certeza de que quer cancelar a atualização?",
@@ -947,6 +950,7 @@ public sealed class WizardForm : Form {
         if (!string.IsNullOrWhiteSpace(_args.InstallDir))
             return;
         var resolver = new PathResolver(_manifest.Product, _scope, null);
+        resolver.ApplyRootTargets(_manifest.RootTargets, null);
         _installDir = resolver.Expand("[APPDIR]").TrimEnd('\\', '/');
     }
 
@@ -1345,7 +1349,12 @@ public sealed class WizardForm : Form {
 
     private static string SafeReadAllText(string path) {
         try {
-            return File.ReadAllText(path);
+            string text = File.ReadAllText(path);
+            if (!text.StartsWith(@"{\rtf", StringComparison.Ordinal))
+                return text;
+            // An RTF license (staged under any name) is shown as its plain text.
+            using var rtf = new RichTextBox { Rtf = text };
+            return rtf.Text;
         } catch (Exception ex) {
             return "(Unable to read license file: " + ex.Message + ")";
         }
