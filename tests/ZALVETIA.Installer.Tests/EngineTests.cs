@@ -218,6 +218,9 @@ public class EngineTests
 
         manifest.Build = null;
         Assert.True(Program.NeedsElevation(manifest, InstallScope.PerUser, new InstallArgs { Uninstall = true }));
+
+        // The relaunch keeps a folder's trailing backslash out of the closing quote.
+        Assert.Equal(@"/quiet ""/dir=C:\My App\\""", ElevationHelper.JoinArgs(["/quiet", @"/dir=C:\My App\"]));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using Microsoft.Win32;
 using ZALVETIA.Installer.Core.Models;
 using ZALVETIA.Installer.Engine;
@@ -127,7 +128,7 @@ public class SectionTests
         var detect = @"Software\ZALVETIA.Tests-" + Guid.NewGuid().ToString("N");
         package.Project.Prerequisites.Add(new PrerequisiteEntry
         {
-            DisplayName = "Test runtime", DownloadUrl = server.Url + "Setup.exe", DetectRegistryKey = @"HKCU\" + detect, DetectRegistryValue = "Version",
+            DisplayName = "Test runtime", DownloadUrl = server.Url + "Setup.exe", Sha256 = BitConverter.ToString(SHA256.Create().ComputeHash(File.ReadAllBytes(TestPackage.EngineExe))).Replace("-", ""), DetectRegistryKey = @"HKCU\" + detect, DetectRegistryValue = "Version",
             MinVersion = "2.0", SilentArgs = $"/quiet /scope=user /content={prerequisite.Content} /dir={prerequisite.InstallDir}"
         });
         using (var key = Registry.CurrentUser.CreateSubKey(detect))
@@ -146,7 +147,7 @@ public class SectionTests
     }
 
     [Fact]
-    public void Prerequisites_StopTheInstallWhenTheDownloadFails()
+    public void Prerequisites_StopTheInstallWhenTheDownloadFailsOrDoesNotMatch()
     {
         using var package = new TestPackage();
         using var server = new FileServer(TestPackage.EngineExe);
@@ -157,6 +158,41 @@ public class SectionTests
         Assert.Equal(1, code);
         Assert.StartsWith("Prerequisite Test runtime could not be downloaded", failure);
         Assert.False(Directory.Exists(package.InstallDir));
+
+        // A download without the entry's SHA-256 is not run.
+        var entry = package.Project.Prerequisites[0];
+        (entry.DownloadUrl, entry.SilentArgs) = (server.Url + "Setup.exe", "/help");
+        foreach (var sha256 in new[] { null, new string('0', 64) })
+        {
+            entry.Sha256 = sha256;
+            package.Stage();
+            Assert.Equal((1, "Prerequisite Test runtime was not run: its download does not match the package's SHA-256."), package.Run());
+        }
+    }
+
+    [Fact]
+    public void Shortcuts_FailOnPowerShellsErrorsWithoutHanging()
+    {
+        using var package = new TestPackage();
+        package.Project.Shortcuts.Add(new ShortcutEntry { Name = package.Project.Product.Name, Target = "[APPDIR]app.txt" });
+        // A PowerShell that fails with more error records than a pipe holds.
+        var failing = Path.Combine(package.Root, "failing");
+        Directory.CreateDirectory(failing);
+        File.WriteAllText(Path.Combine(failing, "powershell.exe"), "#!/bin/sh\ncat >/dev/null\nyes 'New-Object : WScript.Shell failed' | head -n 5000 >&2\nexit 1\n");
+        Process.Start("chmod", "+x " + Path.Combine(failing, "powershell.exe"))!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", failing + Path.PathSeparator + path);
+        try
+        {
+            var run = Task.Run(() => package.Run());
+            Assert.True(run.Wait(60000), "the install hangs on PowerShell's errors");
+            Assert.Equal(1, run.Result.Code);
+            Assert.StartsWith("Failed to create shortcut via PowerShell: New-Object", run.Result.Failure);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 
     [Fact]

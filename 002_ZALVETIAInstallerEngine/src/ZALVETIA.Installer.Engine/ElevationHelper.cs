@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 
 namespace ZALVETIA.Installer.Engine;
 
@@ -18,8 +19,10 @@ internal static class ElevationHelper
     public static bool Relaunch(string exe, IEnumerable<string> args) =>
         Start(new ProcessStartInfo(exe, JoinArgs(args)) { UseShellExecute = false });
 
+    /// <summary>Quotes as the command line is split again: backslashes before a quote, or before the closing quote, are doubled.</summary>
     internal static string JoinArgs(IEnumerable<string> args) =>
-        string.Join(" ", args.Select(a => a.Length > 0 && a.IndexOfAny([' ', '\t', '"']) < 0 ? a : "\"" + a.Replace("\"", "\\\"") + "\""));
+        string.Join(" ", args.Select(a => a.Length > 0 && a.IndexOfAny([' ', '\t', '"']) < 0 ? a
+            : "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""));
 
     private static bool Start(ProcessStartInfo info)
     {

@@ -62,6 +62,15 @@ public sealed partial class InstallerService
                 throw new InvalidOperationException($"Prerequisite {name} could not be downloaded: {ex.Message}", ex);
             }
 
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var downloaded = File.OpenRead(file))
+            {
+                if (!string.Equals(BitConverter.ToString(sha.ComputeHash(downloaded)).Replace("-", ""), prereq.Sha256?.Trim(), StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InvalidOperationException($"Prerequisite {name} was not run: its download does not match the package's SHA-256.");
+                }
+            }
+
             var args = (prereq.SilentArgs ?? "") + (_args.NoRestart ? " /norestart" : "");
             var code = RunProcess(new ProcessStartInfo(file, args.Trim()) { UseShellExecute = false }, wait: true);
             if (code is not (0 or 3010))
@@ -102,9 +111,10 @@ public sealed partial class InstallerService
     {
         var files = new HashSet<string>(targets.Select(FullPath), StringComparer.OrdinalIgnoreCase);
         var names = new HashSet<string>(_manifest.Updater.CloseProcesses.Select(n => Path.GetFileNameWithoutExtension(n.Trim())), StringComparer.OrdinalIgnoreCase);
-        var self = Process.GetCurrentProcess().Id;
+        using var current = Process.GetCurrentProcess();
+        var self = current.Id;
         var locking = new List<(Process Process, string Name, string File)>();
-        foreach (var process in Process.GetProcesses().Where(p => p.Id != self))
+        foreach (var process in Process.GetProcesses())
         {
             string? name = null, file = null;
             try
@@ -117,9 +127,13 @@ public sealed partial class InstallerService
                 // Exited meanwhile, or another user's process.
             }
 
-            if (name != null && ((file != null && files.Contains(FullPath(file))) || names.Contains(name)))
+            if (process.Id != self && name != null && ((file != null && files.Contains(FullPath(file))) || names.Contains(name)))
             {
                 locking.Add((process, name, file ?? name));
+            }
+            else
+            {
+                process.Dispose();
             }
         }
 
@@ -136,6 +150,7 @@ public sealed partial class InstallerService
         _log.Warn("Applications in use: " + string.Join(", ", notice.AppNames));
         if (_confirmLockedApps == null || !_confirmLockedApps(notice))
         {
+            locking.ForEach(l => l.Process.Dispose());
             throw new InvalidOperationException("Close these applications and run setup again: " + string.Join(", ", notice.AppNames));
         }
 
@@ -149,6 +164,10 @@ public sealed partial class InstallerService
             catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
             {
                 _log.Warn($"Could not close {name}: {ex.Message}");
+            }
+            finally
+            {
+                process.Dispose();
             }
         }
     }

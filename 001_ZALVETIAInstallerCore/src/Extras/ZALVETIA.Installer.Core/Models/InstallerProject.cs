@@ -156,6 +156,8 @@ public sealed class PrerequisiteEntry
     public string DisplayName { get; set; } = "";
     public bool Enabled { get; set; } = true;
     public string? DownloadUrl { get; set; }
+    /// <summary>SHA-256 (hex) of the file at DownloadUrl; a download that does not match is not run.</summary>
+    public string? Sha256 { get; set; }
     public string? SilentArgs { get; set; }
     public string? DetectRegistryKey { get; set; }
     public string? DetectRegistryValue { get; set; }
