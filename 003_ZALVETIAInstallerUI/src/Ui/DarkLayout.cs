@@ -262,7 +262,9 @@ public static class DarkLayout
         if (text == "…" || text == "...")
         {
             btn.AccessibleName = "Procurar";
-            new System.Windows.Forms.ToolTip().SetToolTip(btn, "Procurar…");
+            var tip = new System.Windows.Forms.ToolTip();
+            tip.SetToolTip(btn, "Procurar…");
+            btn.Disposed += (_, _) => tip.Dispose();
         }
         else
         {
@@ -565,11 +567,13 @@ public static class DarkLayout
                 c.Dock = DockStyle.None;
                 c.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             };
+            ControlRemoved += (_, e) => _order.Remove(e.Control);
         }
 
         protected override void OnLayout(LayoutEventArgs levent)
         {
             LayoutRows();
+            base.OnLayout(levent);
         }
 
         protected override void OnDpiChangedAfterParent(EventArgs e)

@@ -311,11 +311,11 @@ public static class ThemeHelpers
 		if (client.Height < 2) return;
 		Size glyph = TextRenderer.MeasureText("Ag", box.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.Left | TextFormatFlags.NoPadding);
 
-		// Native EDIT clipping can also clip a caret ascender at the internal text boundary. Use a
-		// slightly taller centered rectangle than the measured cell so a blinking caret survives
-		// the top/bottom clip even if EDIT's metrics differ slightly from TextRenderer.
+		// Native EDIT draws a single line at the top of this rectangle, so it starts where the centered
+		// text cell starts. It runs to the bottom edge, taller than the measured cell, so a blinking caret
+		// survives the bottom clip even if EDIT's metrics differ slightly from TextRenderer.
 		int textHeight = glyph.Height;
-		int top = Math.Max(0, (client.Height - textHeight) / 2 - Math.Max(1, textHeight / 4));
+		int top = Math.Max(0, (client.Height - textHeight) / 2);
 		int horizontalMargin = DarkTheme.Scale(box, 4);
 		var rect = new RECT
 		{
@@ -472,7 +472,7 @@ public static class ThemeHelpers
 		if (c is TextBox { ReadOnly: true } locked)
 		{
 			locked.BackColor = DarkTheme.MenuBack;
-			locked.ForeColor = DarkTheme.Muted;
+			if (!KeepFore.TryGetValue(locked, out _)) locked.ForeColor = DarkTheme.Muted;
 		}
 		else
 		{
