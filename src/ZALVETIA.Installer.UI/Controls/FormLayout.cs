@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
-#pragma warning disable CS0618, CS0618, CS0618, CS0612, CS0105, CS0169, CS4014, CS1591, CS0067, CS0114, CS1998, CS0219, CS0414, CS8625, CS0168, CS0162
 namespace ZALVETIA.Installer.UI;
 
 /// <summary>
