@@ -36,6 +36,8 @@ public sealed class WizardForm : Form {
     private const int HeaderTitleH = 53;
     private const int HeaderTitleGap = 52;
     private const int HeaderSubtitleH = 40;
+    private const int PageMargin = 40;
+    private const int ButtonHeight = 40;
 
     private int _pageIndex;
     private InstallScope _scope;
@@ -106,7 +108,7 @@ public sealed class WizardForm : Form {
             Font = WizardTheme.Title,
             ForeColor = WizardTheme.Ink,
             BackColor = WizardTheme.Canvas,
-            Location = new Point(HeaderSubtitleH, 26),
+            Location = new Point(PageMargin, 26),
             Size = new Size(560, HeaderTitleH),
             Text = "Welcome",
         };
@@ -115,7 +117,7 @@ public sealed class WizardForm : Form {
             Font = WizardTheme.Body,
             ForeColor = WizardTheme.Muted,
             BackColor = WizardTheme.Canvas,
-            Location = new Point(HeaderSubtitleH, HeaderSubtitleH + 24),
+            Location = new Point(PageMargin, 64),
             Size = new Size(560, 36),
             Text = "",
         };
@@ -153,11 +155,11 @@ public sealed class WizardForm : Form {
         _contentHost = new Panel {
             Dock = DockStyle.Fill,
             BackColor = WizardTheme.Canvas,
-            Padding = new Padding(HeaderSubtitleH, 4, HeaderSubtitleH, 20),
+            Padding = new Padding(PageMargin, 4, PageMargin, 20),
         };
         _termsHost = new Panel {
             Dock = DockStyle.Bottom,
-            Height = HeaderSubtitleH,
+            Height = 40,
             BackColor = WizardTheme.Canvas,
         };
         _termsLink = new Label {
@@ -305,12 +307,12 @@ public sealed class WizardForm : Form {
     }
 
     private void LayoutHeader() {
-        int innerWidth = Math.Max(200, _titleHost.ClientSize.Width - HeaderSubtitleH * 2);
-        _pageTitle.SetBounds(HeaderSubtitleH, 8, innerWidth, HeaderTitleH);
+        int innerWidth = Math.Max(200, _titleHost.ClientSize.Width - PageMargin * 2);
+        _pageTitle.SetBounds(PageMargin, HeaderTop, innerWidth, HeaderTitleH);
 
         _pageSubtitle.SetBounds(
-            HeaderSubtitleH,
-            8 + HeaderTitleH + HeaderTitleGap,
+            PageMargin,
+            HeaderTop + HeaderTitleH + HeaderTitleGap,
             innerWidth,
             HeaderSubtitleH);
     }
@@ -320,16 +322,16 @@ public sealed class WizardForm : Form {
         if (_footer.ClientSize.Width < 320) return;
         _layingOutFooter = true;
         try {
-            int y = Math.Max(8, (_footer.Height - HeaderSubtitleH) / 2);
+            int y = Math.Max(8, (_footer.Height - ButtonHeight) / 2);
             int cancelW = FitWidth(_btnCancel, 112);
             int backW = FitWidth(_btnBack, 112);
             int nextW = FitWidth(_btnNext, 136);
 
-            _btnBack.SetBounds(28, y, backW, HeaderSubtitleH);
+            _btnBack.SetBounds(28, y, backW, ButtonHeight);
             int right = _footer.ClientSize.Width - 28;
-            _btnCancel.SetBounds(right - cancelW, y, cancelW, HeaderSubtitleH);
+            _btnCancel.SetBounds(right - cancelW, y, cancelW, ButtonHeight);
             if (_btnNext.Visible)
-                _btnNext.SetBounds(_btnCancel.Left - HeaderSubtitleH / 5 - nextW, y, nextW, HeaderSubtitleH);
+                _btnNext.SetBounds(_btnCancel.Left - 8 - nextW, y, nextW, ButtonHeight);
         } finally {
             _layingOutFooter = false;
         }
@@ -358,7 +360,7 @@ public sealed class WizardForm : Form {
     }
 
     private static int FitWidth(Control button, int min) {
-        int natural = TextRenderer.MeasureText(button.Text, button.Font).Width + HeaderSubtitleH;
+        int natural = TextRenderer.MeasureText(button.Text, button.Font).Width + 40;
         return Math.Max(min, natural);
     }
 
@@ -396,7 +398,7 @@ public sealed class WizardForm : Form {
         return new WizardButton {
             Text = text,
             Role = primary ? WizardButtonRole.Primary : WizardButtonRole.Ghost,
-            Size = new Size(primary ? 136 : 112, HeaderSubtitleH),
+            Size = new Size(primary ? 136 : 112, ButtonHeight),
         };
     }
 
@@ -813,7 +815,7 @@ public sealed class WizardForm : Form {
         var close = MakeButton(S("Fechar", "Close"), false);
         close.Click += (_, _) => dlg.Close();
         var bar = new Panel { Dock = DockStyle.Bottom, Height = 64, BackColor = WizardTheme.Canvas };
-        bar.Resize += (_, _) => close.SetBounds(bar.Width - 140, 12, 112, HeaderSubtitleH);
+        bar.Resize += (_, _) => close.SetBounds(bar.Width - 140, 12, 112, ButtonHeight);
         bar.Controls.Add(close);
         var inner = new Panel { Dock = DockStyle.Fill, BackColor = WizardTheme.Canvas, Padding = new Padding(20, ContentGap, 20, 8) };
         inner.Controls.Add(body);
@@ -956,7 +958,7 @@ public sealed class WizardForm : Form {
 
     private void BuildDirectory() {
         var panel = new Panel { Dock = DockStyle.Fill, BackColor = WizardTheme.Canvas };
-        var shell = new Panel { Dock = DockStyle.Top, Height = HeaderTitleGap, BackColor = WizardTheme.Canvas };
+        var shell = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = WizardTheme.Canvas };
         var browse = MakeButton(S("Procurar", "Browse"), false);
         browse.Role = WizardButtonRole.Link;
         browse.Font = WizardTheme.Body;
@@ -986,7 +988,7 @@ public sealed class WizardForm : Form {
             int innerY = Math.Max(0, (shell.Height - 28) / 2);
             int browseW = Math.Max(96, TextRenderer.MeasureText(browse.Text, browse.Font).Width + 8);
             browse.SetBounds(shell.Width - ContentGap - browseW, innerY, browseW, 28);
-            tb.SetBounds(ContentGap, innerY, Math.Max(HeaderSubtitleH, browse.Left - 12), 28);
+            tb.SetBounds(ContentGap, innerY, Math.Max(40, browse.Left - 12), 28);
             ThemeHelpers.CenterEditText(tb);
         }
 
@@ -1275,8 +1277,7 @@ public sealed class WizardForm : Form {
             return;
         }
 
-        bool next1 = _pages.ElementAtOrDefault(_pageIndex + 1) == WizardPage.Progress;
-        if (next1) {
+        if (_pages.ElementAtOrDefault(_pageIndex + 1) == WizardPage.Progress) {
             if (page == WizardPage.Directory && string.IsNullOrWhiteSpace(_installDir)) {
                 MessageBox.Show(this, S("Escolha uma pasta de instalação.", "Please choose an install folder."),
                     Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
