@@ -6,12 +6,12 @@ public static class DarkLayout
 {
     // RequestedWidths remembers each button's requested width so every DPI fit recomputes from it;
     // StackFit holds the per-control fit callback used by FitStacked.
-    private static readonly ConditionalWeakTable<System.Windows.Forms.Button, StrongBox<int>> RequestedWidths = new();
-    private static readonly ConditionalWeakTable<System.Windows.Forms.Control, Action<int>> StackFit = new();
+    private static readonly ConditionalWeakTable<Button, StrongBox<int>> RequestedWidths = new();
+    private static readonly ConditionalWeakTable<Control, Action<int>> StackFit = new();
 
     public static Panel CreateLeftRight(Control left, Control right, int leftWidth = 0)
     {
-        if (leftWidth <= 0) leftWidth = 300;
+        if (leftWidth <= 0) leftWidth = DarkTheme.ListDetailLeft;
         left.Dock = DockStyle.Fill;
         right.Dock = DockStyle.Fill;
 
@@ -37,10 +37,9 @@ public static class DarkLayout
         var shell = new Panel { Dock = DockStyle.Fill, BackColor = DarkTheme.Border };
         shell.Controls.Add(rightHost);
         shell.Controls.Add(leftHost);
-        var designLeft = leftWidth;
-        shell.HandleCreated += (_, _) => leftHost.Width = DarkTheme.Scale(shell, designLeft);
-        shell.DpiChangedAfterParent += (_, _) => leftHost.Width = DarkTheme.Scale(shell, designLeft);
-        leftHost.Width = DarkTheme.Scale(shell, designLeft);
+        shell.HandleCreated += (_, _) => leftHost.Width = DarkTheme.Scale(shell, leftWidth);
+        shell.DpiChangedAfterParent += (_, _) => leftHost.Width = DarkTheme.Scale(shell, leftWidth);
+        leftHost.Width = DarkTheme.Scale(shell, leftWidth);
         return shell;
     }
 
@@ -77,11 +76,11 @@ public static class DarkLayout
 
             titleLabel.MaximumSize = new Size(w, 0);
             titleLabel.Location = new Point(pad, pad);
-            var titleH = System.Windows.Forms.TextRenderer.MeasureText(title, titleLabel.Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak).Height;
+            var titleH = TextRenderer.MeasureText(title, titleLabel.Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak).Height;
 
             subLabel.MaximumSize = new Size(w, 0);
             subLabel.Location = new Point(pad, pad + titleH + DarkTheme.Scale(banner, 6));
-            var subH = System.Windows.Forms.TextRenderer.MeasureText(subtitle, subLabel.Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak).Height;
+            var subH = TextRenderer.MeasureText(subtitle, subLabel.Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak).Height;
 
             banner.Height = pad + titleH + DarkTheme.Scale(banner, 6) + subH + pad;
         }
@@ -150,17 +149,17 @@ public static class DarkLayout
 
         void LayoutText()
         {
-            var pad = DarkTheme.Scale(host, 32);
+            var pad = DarkTheme.Scale(host, DarkTheme.PanelPadding);
             var w = Math.Max(160, host.ClientSize.Width - pad * 2);
             var y = pad;
 
             titleLabel.MaximumSize = new Size(w, 0);
             titleLabel.Location = new Point(pad, y);
-            y += System.Windows.Forms.TextRenderer.MeasureText(title, titleLabel.Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak).Height + DarkTheme.Scale(host, 8);
+            y += TextRenderer.MeasureText(title, titleLabel.Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak).Height + DarkTheme.Scale(host, 8);
 
             bodyLabel.MaximumSize = new Size(w, 0);
             bodyLabel.Location = new Point(pad, y);
-            y += System.Windows.Forms.TextRenderer.MeasureText(body, bodyLabel.Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak).Height + DarkTheme.Scale(host, 16);
+            y += TextRenderer.MeasureText(body, bodyLabel.Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak).Height + DarkTheme.Scale(host, 16);
 
             if (hint != null)
             {
@@ -188,8 +187,8 @@ public static class DarkLayout
 
         void ResizeLabel()
         {
-            var lineHeight = Math.Max(DarkTheme.Scale(label, 32), System.Windows.Forms.TextRenderer.MeasureText(text, label.Font).Height);
-            var minW = width > 0 ? Math.Max(DarkTheme.Scale(label, width), System.Windows.Forms.TextRenderer.MeasureText(text, label.Font).Width + DarkTheme.Scale(label, 8)) : Math.Max(DarkTheme.Scale(label, 150), System.Windows.Forms.TextRenderer.MeasureText(text, label.Font).Width + DarkTheme.Scale(label, 8));
+            var lineHeight = Math.Max(DarkTheme.Scale(label, 32), TextRenderer.MeasureText(text, label.Font).Height);
+            var minW = width > 0 ? Math.Max(DarkTheme.Scale(label, width), TextRenderer.MeasureText(text, label.Font).Width + DarkTheme.Scale(label, 8)) : Math.Max(DarkTheme.Scale(label, DarkTheme.LabelMinWidth), TextRenderer.MeasureText(text, label.Font).Width + DarkTheme.Scale(label, 8));
             label.MinimumSize = new Size(minW, lineHeight);
             label.Margin = new Padding(0, DarkTheme.Scale(label, 6), DarkTheme.Scale(label, 14), DarkTheme.Scale(label, 6));
         }
@@ -200,7 +199,7 @@ public static class DarkLayout
         var tb = new TextBox
         {
             Width = width > 0 ? width : 400,
-            Height = 32,
+            Height = DarkTheme.FieldHeight,
             BackColor = DarkTheme.Control,
             ForeColor = DarkTheme.Fore,
         };
@@ -219,21 +218,21 @@ public static class DarkLayout
         RequestedWidths.TryGetValue(btn, out var box);
 
         var text = btn.Text ?? "";
-        var content = System.Windows.Forms.TextRenderer.MeasureText(text, btn.Font);
+        var content = TextRenderer.MeasureText(text, btn.Font);
         var px = DarkTheme.Scale(btn, 14);
-        var height = Math.Max(DarkTheme.Scale(btn, 36), content.Height + DarkTheme.Scale(btn, 12));
+        var height = Math.Max(DarkTheme.Scale(btn, DarkTheme.ButtonHeight), content.Height + DarkTheme.Scale(btn, 12));
         btn.Padding = new Padding(px, 0, px, 0);
         btn.Height = height;
 
         int width;
         if (text == "…" || text == "...")
         {
-            width = Math.Max(DarkTheme.Scale(btn, 44), content.Height + DarkTheme.Scale(btn, 16));
+            width = Math.Max(DarkTheme.Scale(btn, DarkTheme.BrowseButtonWidth), content.Height + DarkTheme.Scale(btn, 16));
         }
         else
         {
             var contentWidth = content.Width + px * 2 + DarkTheme.Scale(btn, 12);
-            var minCap = DarkTheme.Scale(btn, 108);
+            var minCap = DarkTheme.Scale(btn, DarkTheme.ButtonMinWidth);
             var baseReq = box != null ? box.Value : 0;
             width = baseReq <= 0
                 ? Math.Max(minCap, contentWidth)
@@ -254,7 +253,7 @@ public static class DarkLayout
         };
         btn.UseFont(DarkTheme.DefaultFont);
         var reqW = width;
-        if (primary && reqW < 132) reqW = 132;
+        if (primary && reqW < DarkTheme.PrimaryButtonMinWidth) reqW = DarkTheme.PrimaryButtonMinWidth;
 
         // Keep the requested width per button; FitButton reads it back on every fit.
         RequestedWidths.Add(btn, new StrongBox<int>(reqW));
@@ -262,7 +261,7 @@ public static class DarkLayout
         if (text == "…" || text == "...")
         {
             btn.AccessibleName = "Procurar";
-            var tip = new System.Windows.Forms.ToolTip();
+            var tip = new ToolTip();
             tip.SetToolTip(btn, "Procurar…");
             btn.Disposed += (_, _) => tip.Dispose();
         }
@@ -282,7 +281,7 @@ public static class DarkLayout
     public static ComboBox CreateCombo(int width = 280) => new()
     {
         Width = width,
-        Height = 32,
+        Height = DarkTheme.FieldHeight,
         DropDownStyle = ComboBoxStyle.DropDownList,
         FlatStyle = FlatStyle.Flat,
         BackColor = DarkTheme.Control,
@@ -296,14 +295,14 @@ public static class DarkLayout
     /// </summary>
     public static Control CreateFieldRow(Control label, params Control[] fields)
     {
-        var labelText = label is Label ? ((Label)label).Text : "";
+        var labelText = (label as Label)?.Text ?? "";
         var trailing = fields.OfType<Button>().ToList();
         var others = fields.Where(f => f is not Button).ToList();
         var field = others.FirstOrDefault();
         var multiline = field is TextBox { Multiline: true };
         var fieldH = multiline ? DarkTheme.Scale(label, 84) : DarkTheme.ControlHeight(label);
         var rowH = fieldH + DarkTheme.Scale(label, 8);
-        var rowMinLabelW = Math.Max(DarkTheme.Scale(label, 150), System.Windows.Forms.TextRenderer.MeasureText(labelText, DarkTheme.DefaultFont).Width + DarkTheme.Scale(label, 16));
+        var rowMinLabelW = Math.Max(DarkTheme.Scale(label, DarkTheme.LabelMinWidth), TextRenderer.MeasureText(labelText, DarkTheme.DefaultFont).Width + DarkTheme.Scale(label, 16));
 
         var row = new TableLayoutPanel
         {
@@ -322,7 +321,7 @@ public static class DarkLayout
         if (trailing.Count > 0)
         {
             var totalBtn = trailing.Sum(b => b.Width) + 8 * trailing.Count;
-            row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Math.Max(totalBtn, 108)));
+            row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Math.Max(totalBtn, DarkTheme.ButtonMinWidth)));
         }
         row.RowStyles.Add(new RowStyle(SizeType.Absolute, rowH));
 
@@ -375,11 +374,11 @@ public static class DarkLayout
             width = Math.Max(DarkTheme.Scale(row, 240), width);
             var fieldH = multiline ? Math.Max(DarkTheme.Scale(row, 84), DarkTheme.ControlHeight(row)) : DarkTheme.ControlHeight(row);
             var labelH = fieldH;
-            var labelW = System.Windows.Forms.TextRenderer.MeasureText(labelText, label.Font).Width + DarkTheme.Scale(row, 16);
+            var labelW = TextRenderer.MeasureText(labelText, label.Font).Width + DarkTheme.Scale(row, 16);
             var actionW = 0;
             foreach (var b in trailing)
             {
-                if (b is Button btnFit) FitButton(btnFit);
+                FitButton(b);
                 actionW += b.Width + DarkTheme.Scale(row, 8);
             }
             var minField = DarkTheme.Scale(row, 180);
@@ -393,8 +392,7 @@ public static class DarkLayout
                 labCtl.MinimumSize = new Size(0, 0);
                 var uncappedLabelW = Math.Max(40, effectiveLabelW - DarkTheme.Scale(row, 8));
                 labCtl.MaximumSize = new Size(uncappedLabelW, 0);
-                var labTextSize = System.Windows.Forms.TextRenderer.MeasureText(labelText, labCtl.Font, new Size(uncappedLabelW, int.MaxValue), TextFormatFlags.WordBreak);
-                var labTextH = labTextSize.Height;
+                var labTextH = TextRenderer.MeasureText(labelText, labCtl.Font, new Size(uncappedLabelW, int.MaxValue), TextFormatFlags.WordBreak).Height;
                 // The row grows to fit the wrapped label text.
                 labelH = Math.Max(labelH, labTextH + DarkTheme.Scale(row, 8));
             }
@@ -410,7 +408,7 @@ public static class DarkLayout
                 b.Height = labelH;
                 b.Padding = new Padding(DarkTheme.Scale(b, 12), 0, DarkTheme.Scale(b, 12), 0);
             }
-            if (trailing.Count > 0 && row.ColumnStyles.Count > 2) row.ColumnStyles[2].Width = Math.Max(actionW, DarkTheme.Scale(row, 108));
+            if (trailing.Count > 0 && row.ColumnStyles.Count > 2) row.ColumnStyles[2].Width = Math.Max(actionW, DarkTheme.Scale(row, DarkTheme.ButtonMinWidth));
 
             row.Height = labelH + DarkTheme.Scale(row, 8);
             row.MinimumSize = new Size(0, row.Height);
@@ -426,7 +424,7 @@ public static class DarkLayout
         WrapContents = false,
         AutoScroll = true,
         BackColor = DarkTheme.Back,
-        Padding = new Padding(32),
+        Padding = new Padding(DarkTheme.PanelPadding),
     };
 
     public static Panel CreateToolbar(params Control[] buttons)
@@ -465,7 +463,7 @@ public static class DarkLayout
                     x += btn.Width + gap;
                     rowH = Math.Max(rowH, btn.Height);
                 }
-                bar.Height = Math.Max(DarkTheme.Scale(bar, 48), y + rowH + pad / 2);
+                bar.Height = Math.Max(DarkTheme.Scale(bar, DarkTheme.ToolbarHeight), y + rowH + pad / 2);
             }
             finally
             {
@@ -522,21 +520,21 @@ public static class DarkLayout
         control.Height = Math.Max(control.Height, pref.Height);
     }
 
-    public static void StyleListView(System.Windows.Forms.ListView lv)
+    public static void StyleListView(ListView lv)
     {
-        lv.View = System.Windows.Forms.View.Details;
+        lv.View = View.Details;
         lv.FullRowSelect = true;
         lv.HideSelection = false;
         lv.MultiSelect = true;
         lv.GridLines = false;
-        lv.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+        lv.BorderStyle = BorderStyle.FixedSingle;
         lv.BackColor = DarkTheme.Control;
         lv.ForeColor = DarkTheme.Fore;
         lv.Font = DarkTheme.DefaultFont;
-        lv.HeaderStyle = System.Windows.Forms.ColumnHeaderStyle.Nonclickable;
+        lv.HeaderStyle = ColumnHeaderStyle.Nonclickable;
     }
 
-    public static void StyleDataGrid(System.Windows.Forms.DataGridView dgv)
+    public static void StyleDataGrid(DataGridView dgv)
     {
         ThemeHelpers.StyleDataGridView(dgv);
         dgv.RowTemplate.Height = 30;
@@ -579,8 +577,7 @@ public static class DarkLayout
         protected override void OnDpiChangedAfterParent(EventArgs e)
         {
             base.OnDpiChangedAfterParent(e);
-            var padA = DarkTheme.Scale(this, 22);
-            Padding = new Padding(padA);
+            Padding = new Padding(DarkTheme.Scale(this, 22));
             LayoutRows();
         }
 

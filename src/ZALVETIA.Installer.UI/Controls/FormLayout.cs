@@ -51,17 +51,16 @@ public static class FormLayout
             BackColor = DarkTheme.Back
         };
 
-        void setPadding()
+        void SetPadding()
         {
-            int p = DarkTheme.Scale(host, 32);
-            host.Padding = new Padding(p);
+            host.Padding = new Padding(DarkTheme.Scale(host, DarkTheme.PanelPadding));
             Reflow(host);
         }
 
-        host.HandleCreated += (_, _) => setPadding();
-        host.DpiChangedAfterParent += (_, _) => setPadding();
+        host.HandleCreated += (_, _) => SetPadding();
+        host.DpiChangedAfterParent += (_, _) => SetPadding();
         host.Resize += (_, _) => Reflow(host);
-        setPadding();
+        SetPadding();
         return host;
     }
 
@@ -114,10 +113,10 @@ public static class FormLayout
 
             if (width < DarkTheme.Scale(host, 80))
             {
-                width = DarkTheme.Scale(host, FormLayout.ContentPreferredWidth);
+                width = DarkTheme.Scale(host, ContentPreferredWidth);
             }
 
-            int formWidth = Math.Min(width, DarkTheme.Scale(host, 1100));
+            int formWidth = Math.Min(width, DarkTheme.Scale(host, DarkTheme.ContentMaxDip));
             formWidth = Math.Max(formWidth, Math.Min(width, DarkTheme.Scale(host, 360)));
             int left = host.Padding.Left;
             int top = host.Padding.Top;
@@ -203,7 +202,7 @@ public static class FormLayout
                 subLabel.Location = new Point(0, titleHeight + DarkTheme.Scale(box, 8));
             }
 
-            box.Height = titleHeight + (subHeight > 0 ? DarkTheme.Scale(box, 8) + subHeight : 0) + DarkTheme.Scale(box, FormLayout.FieldGap);
+            box.Height = titleHeight + (subHeight > 0 ? DarkTheme.Scale(box, 8) + subHeight : 0) + DarkTheme.Scale(box, FieldGap);
         });
         PushRow(host, box);
     }
@@ -250,7 +249,7 @@ public static class FormLayout
             ColumnCount = trailing == null ? 2 : 3,
             RowCount = 1
         };
-        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, FormLayout.LabelColumnWidth));
+        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, LabelColumnWidth));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
 
         if (trailing != null)
@@ -322,12 +321,11 @@ public static class FormLayout
             if (trailing is Button trailButton)
             {
                 Size trailText = TextRenderer.MeasureText(trailButton.Text, trailButton.Font);
-                int phantomWidth = trailText.Width + DarkTheme.Scale(table, 28);
-                string glyph = trailButton.Text;
-                int minWidth = glyph is "…" or "..." ? DarkTheme.Scale(table, 44) : DarkTheme.Scale(table, 108);
+                int fitWidth = trailText.Width + DarkTheme.Scale(table, 28);
+                int minWidth = trailButton.Text is "…" or "..." ? DarkTheme.Scale(table, DarkTheme.BrowseButtonWidth) : DarkTheme.Scale(table, DarkTheme.ButtonMinWidth);
                 trailButton.Height = controlHeight;
-                trailButton.Width = Math.Max(minWidth, phantomWidth);
-                trailButton.Padding = new Padding(DarkTheme.Scale(table, FormLayout.FieldGap), 0, DarkTheme.Scale(table, FormLayout.FieldGap), 0);
+                trailButton.Width = Math.Max(minWidth, fitWidth);
+                trailButton.Padding = new Padding(DarkTheme.Scale(table, FieldGap), 0, DarkTheme.Scale(table, FieldGap), 0);
                 trailingWidth = trailButton.Width + DarkTheme.Scale(table, 16);
                 table.ColumnStyles[2].Width = trailingWidth;
             }
@@ -337,7 +335,7 @@ public static class FormLayout
             int labelMinimum = labelSize.Width + DarkTheme.Scale(table, 20);
             int maxLeft = Math.Max(DarkTheme.Scale(table, 120), width - trailingWidth - rowMinimum);
             int leftWidth = Math.Min(Math.Max(DarkTheme.Scale(table, 96), labelMinimum), maxLeft);
-            int controlMaxWidth = Math.Max(40, leftWidth - DarkTheme.Scale(table, FormLayout.FieldGap));
+            int controlMaxWidth = Math.Max(40, leftWidth - DarkTheme.Scale(table, FieldGap));
             label.AutoSize = false;
             label.MaximumSize = new Size(controlMaxWidth, 0);
             label.MinimumSize = new Size(0, 0);
@@ -363,7 +361,7 @@ public static class FormLayout
             }
 
             table.Height = height + verticalPad;
-            label.Margin = new Padding(0, 0, DarkTheme.Scale(table, FormLayout.FieldGap), 0);
+            label.Margin = new Padding(0, 0, DarkTheme.Scale(table, FieldGap), 0);
         });
         PushRow(host, table);
     }
@@ -380,7 +378,7 @@ public static class FormLayout
 
         SetFitter(row, _ =>
         {
-            int left = DarkTheme.Scale(row, FormLayout.LabelColumnWidth + FormLayout.FieldGap);
+            int left = DarkTheme.Scale(row, LabelColumnWidth + FieldGap);
             int top = DarkTheme.Scale(row, 6);
             check.Location = new Point(left, top);
             row.Height = top + Math.Max(check.Height, DarkTheme.ControlHeight(row)) + DarkTheme.Scale(row, 8);
@@ -399,7 +397,7 @@ public static class FormLayout
 
         SetFitter(row, width =>
         {
-            int left = DarkTheme.Scale(row, FormLayout.LabelColumnWidth + FormLayout.FieldGap);
+            int left = DarkTheme.Scale(row, LabelColumnWidth + FieldGap);
             int controlWidth = Math.Max(80, width - left);
             label.AutoSize = false;
             label.Location = new Point(left, DarkTheme.Scale(row, 2));
@@ -412,7 +410,7 @@ public static class FormLayout
 
     public static void AddActions(Control host, params Control[] buttons)
     {
-        // Buttons are placed left to right after the label column with a FormLayout.FieldGap
+        // Buttons are placed left to right after the label column with a FieldGap
         // gap between them, wrapping to a new line when the next one would pass the row width.
         Panel row = new() { BackColor = Color.Transparent, Margin = Padding.Empty };
 
@@ -425,8 +423,8 @@ public static class FormLayout
 
         SetFitter(row, width =>
         {
-            int left = DarkTheme.Scale(row, FormLayout.LabelColumnWidth);
-            int gap = DarkTheme.Scale(row, FormLayout.FieldGap);
+            int left = DarkTheme.Scale(row, LabelColumnWidth);
+            int gap = DarkTheme.Scale(row, FieldGap);
             int maxRight = Math.Max(left + DarkTheme.Scale(row, 80), width);
             int x = left;
             int y = DarkTheme.Scale(row, 8);
@@ -438,9 +436,9 @@ public static class FormLayout
                 {
                     Size textSize = TextRenderer.MeasureText(native.Text, native.Font);
                     int padding = DarkTheme.Scale(native, 14);
-                    native.Height = Math.Max(DarkTheme.ControlHeight(native), textSize.Height + DarkTheme.Scale(native, FormLayout.FieldGap));
+                    native.Height = Math.Max(DarkTheme.ControlHeight(native), textSize.Height + DarkTheme.Scale(native, FieldGap));
                     native.Padding = new Padding(padding, 0, padding, 0);
-                    native.Width = Math.Max(DarkTheme.Scale(native, 108), textSize.Width + padding * 2 + DarkTheme.Scale(native, FormLayout.FieldGap));
+                    native.Width = Math.Max(DarkTheme.Scale(native, DarkTheme.ButtonMinWidth), textSize.Width + padding * 2 + DarkTheme.Scale(native, FieldGap));
                 }
 
                 if (x > left && x + button.Width > maxRight)
@@ -479,7 +477,6 @@ public static class FormLayout
         row.Dock = DockStyle.None;
         row.Anchor = AnchorStyles.Left | AnchorStyles.Top;
         wrap.Controls.Add(row);
-        int design = height;
 
         SetFitter(wrap, width =>
         {
@@ -487,9 +484,9 @@ public static class FormLayout
             {
                 Size textSize = TextRenderer.MeasureText(buttonRow.Text, buttonRow.Font);
                 int padding = DarkTheme.Scale(buttonRow, 14);
-                buttonRow.Height = Math.Max(DarkTheme.ControlHeight(buttonRow), textSize.Height + DarkTheme.Scale(buttonRow, FormLayout.FieldGap));
+                buttonRow.Height = Math.Max(DarkTheme.ControlHeight(buttonRow), textSize.Height + DarkTheme.Scale(buttonRow, FieldGap));
                 buttonRow.Padding = new Padding(padding, 0, padding, 0);
-                buttonRow.Width = Math.Max(DarkTheme.Scale(buttonRow, 132), textSize.Width + padding * 2 + DarkTheme.Scale(buttonRow, FormLayout.FieldGap));
+                buttonRow.Width = Math.Max(DarkTheme.Scale(buttonRow, DarkTheme.PrimaryButtonMinWidth), textSize.Width + padding * 2 + DarkTheme.Scale(buttonRow, FieldGap));
             }
             else
             {
@@ -497,7 +494,7 @@ public static class FormLayout
             }
 
             row.Location = Point.Empty;
-            int target = row is Button ? Math.Max(row.Height, DarkTheme.ControlHeight(row)) : Math.Max(row.Height, DarkTheme.Scale(wrap, design));
+            int target = row is Button ? Math.Max(row.Height, DarkTheme.ControlHeight(row)) : Math.Max(row.Height, DarkTheme.Scale(wrap, height));
             wrap.Height = target + DarkTheme.Scale(wrap, 8);
         });
         PushRow(host, wrap);
