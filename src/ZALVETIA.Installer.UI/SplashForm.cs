@@ -62,15 +62,15 @@ public sealed class SplashForm : Form
         if (_mark == null && _logo == null)
         {
             bool withName = _productName == null;
-            string res = withName
+            string resourceName = withName
                 ? "CS.Installer.UI.Logo_cAS_Black_Transparent.png"
                 : "CS.Installer.UI.Symbol_cAS_Transparent.png";
-            Stream? lu = Assembly.GetExecutingAssembly().GetManifestResourceStream(res);
-            if (lu != null)
+            Stream? resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
+            if (resource != null)
             {
                 _logoStream = new MemoryStream();
-                lu.CopyTo(_logoStream);
-                lu.Dispose();
+                resource.CopyTo(_logoStream);
+                resource.Dispose();
                 _logoStream.Position = 0;
                 _logo = Image.FromStream(_logoStream);
                 if (!withName)

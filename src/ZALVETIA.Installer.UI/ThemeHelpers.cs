@@ -185,7 +185,7 @@ public static class ThemeHelpers
 				tab.BackColor = DarkTheme.Back;
 				tab.ForeColor = DarkTheme.Fore;
 				break;
-			case ProgressBar pb:
+			case ProgressBar:
 				c.BackColor = DarkTheme.Control;
 				break;
 			case PropertyGrid propertyGrid:
@@ -505,7 +505,7 @@ public static class ThemeHelpers
 		}
 	}
 
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+	[StructLayout(LayoutKind.Sequential)]
 	private struct RECT
 	{
 		public int Left;
