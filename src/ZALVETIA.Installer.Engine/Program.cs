@@ -178,20 +178,20 @@ internal static class Program
         }
     }
 
-    internal static bool NeedsElevation(PackageManifest manifest, ZALVETIA.Installer.Core.Models.InstallScope scope, InstallArgs installArgs)
+    internal static bool NeedsElevation(PackageManifest manifest, InstallScope scope, InstallArgs installArgs)
     {
         if (manifest.Build?.RequireAdmin ?? true)
         {
             return true;
         }
 
-        if (scope == ZALVETIA.Installer.Core.Models.InstallScope.PerMachine)
+        if (scope == InstallScope.PerMachine)
         {
             return true;
         }
 
         // Product defaults to per-machine but user forced per-user install.
-        if (!installArgs.Uninstall && manifest.Product.InstallScope == ZALVETIA.Installer.Core.Models.InstallScope.PerMachine)
+        if (!installArgs.Uninstall && manifest.Product.InstallScope == InstallScope.PerMachine)
         {
             return true;
         }
@@ -206,7 +206,7 @@ internal static class Program
             if (!string.IsNullOrWhiteSpace(installArgs.ContentDir))
             {
                 var dir = Path.GetFullPath(installArgs.ContentDir!);
-                if (File.Exists(Path.Combine(dir, "manifest.json")))
+                if (File.Exists(Path.Combine(dir, PackageConstants.ManifestFileName)))
                 {
                     return BlankToNull(SelfExtractingPackage.LoadManifest(dir).Product?.Name);
                 }
@@ -233,14 +233,14 @@ internal static class Program
 
     private static byte[]? ResolveSplashLogo(InstallArgs installArgs, string selfExe)
     {
-        var icoBytes = ReadPackagedAsset(installArgs, selfExe, "icon.ico");
+        var icoBytes = ReadPackagedAsset(installArgs, selfExe, PackageConstants.IconFileName);
         var pngBytes = IconToPng(icoBytes);
         if (pngBytes is { Length: > 0 })
         {
             return pngBytes;
         }
 
-        return ReadPackagedAsset(installArgs, selfExe, "logo.bin");
+        return ReadPackagedAsset(installArgs, selfExe, PackageConstants.LogoFileName);
     }
 
     private static byte[]? IconToPng(byte[]? ico)
@@ -271,7 +271,7 @@ internal static class Program
         {
             if (!string.IsNullOrWhiteSpace(installArgs.ContentDir))
             {
-                var assetPath = Path.Combine(Path.GetFullPath(installArgs.ContentDir!), "assets", fileName);
+                var assetPath = Path.Combine(Path.GetFullPath(installArgs.ContentDir!), PackageConstants.AssetsFolder, fileName);
                 if (File.Exists(assetPath))
                 {
                     return File.ReadAllBytes(assetPath);
@@ -286,7 +286,7 @@ internal static class Program
             var nearby = TryFindNearbyContent(selfExe);
             if (nearby != null)
             {
-                var path = Path.Combine(nearby, "assets", fileName);
+                var path = Path.Combine(nearby, PackageConstants.AssetsFolder, fileName);
                 if (File.Exists(path))
                 {
                     return File.ReadAllBytes(path);
@@ -321,13 +321,13 @@ internal static class Program
         foreach (var candidate in candidates)
         {
             var full = Path.GetFullPath(candidate);
-            if (File.Exists(Path.Combine(full, "manifest.json")))
+            if (File.Exists(Path.Combine(full, PackageConstants.ManifestFileName)))
             {
                 return full;
             }
         }
 
-        if (File.Exists(Path.Combine(dir, "manifest.json")))
+        if (File.Exists(Path.Combine(dir, PackageConstants.ManifestFileName)))
         {
             return dir;
         }

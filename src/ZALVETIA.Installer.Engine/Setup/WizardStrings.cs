@@ -4,8 +4,8 @@ internal static class WizardStrings
   public static bool IsEnglish(string lang)
   {
     if (!string.IsNullOrWhiteSpace(lang))
-      return lang.StartsWith("en", System.StringComparison.OrdinalIgnoreCase);
-    return !System.Globalization.CultureInfo.CurrentUICulture.Name.StartsWith("pt", System.StringComparison.OrdinalIgnoreCase);
+      return lang.StartsWith("en", StringComparison.OrdinalIgnoreCase);
+    return !System.Globalization.CultureInfo.CurrentUICulture.Name.StartsWith("pt", StringComparison.OrdinalIgnoreCase);
   }
   public static string T(string lang, string pt, string en) => IsEnglish(lang) ? en : pt;
 }

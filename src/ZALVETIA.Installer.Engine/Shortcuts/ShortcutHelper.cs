@@ -75,11 +75,11 @@ public static class ShortcutHelper
             }
 
             link.Save();
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
+            Marshal.FinalReleaseComObject(link);
         }
         finally
         {
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+            Marshal.FinalReleaseComObject(shell);
         }
     }
 
