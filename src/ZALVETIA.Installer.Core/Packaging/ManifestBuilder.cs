@@ -135,7 +135,7 @@ public static class ManifestBuilder
                 Directory.CreateDirectory(assetsDir);
                 var dest = Path.Combine(assetsDir, PackageConstants.LogoFileName);
                 File.Copy(logo, dest, true);
-                manifest.LogoResourceName = "assets/logo.bin";
+                manifest.LogoResourceName = $"{PackageConstants.AssetsFolder}/{PackageConstants.LogoFileName}";
                 result.Log.Add("Staged logo asset.");
             }
         }
@@ -148,7 +148,7 @@ public static class ManifestBuilder
                 Directory.CreateDirectory(assetsDir);
                 var dest = Path.Combine(assetsDir, PackageConstants.IconFileName);
                 File.Copy(ico, dest, true);
-                manifest.IconResourceName = "assets/icon.ico";
+                manifest.IconResourceName = $"{PackageConstants.AssetsFolder}/{PackageConstants.IconFileName}";
                 result.Log.Add("Staged icon asset.");
             }
         }
@@ -161,7 +161,7 @@ public static class ManifestBuilder
                 Directory.CreateDirectory(assetsDir);
                 var dest = Path.Combine(assetsDir, PackageConstants.EulaFileName);
                 File.Copy(eula, dest, true);
-                manifest.EulaResourceName = "assets/eula.txt";
+                manifest.EulaResourceName = $"{PackageConstants.AssetsFolder}/{PackageConstants.EulaFileName}";
                 result.Log.Add("Staged EULA asset.");
             }
         }
@@ -187,7 +187,7 @@ public static class ManifestBuilder
                     if (ext.Equals(".pdb", StringComparison.OrdinalIgnoreCase))
                         continue;
                     if (ext.Equals(".json", StringComparison.OrdinalIgnoreCase) &&
-                        !Path.GetFileName(file).Equals("updater.json", StringComparison.OrdinalIgnoreCase))
+                        !Path.GetFileName(file).Equals(UpdaterLocalConfig.FileName, StringComparison.OrdinalIgnoreCase))
                         continue;
                     File.Copy(file, Path.Combine(updDir, Path.GetFileName(file)), true);
                 }
@@ -199,12 +199,12 @@ public static class ManifestBuilder
         else if (project.Updater.Enabled)
         {
             var rootId = project.Files.Roots.FirstOrDefault()?.Id ?? "APPDIR";
-            var updaterStage = Path.Combine(filesDir, rootId, "updater");
+            var updaterStage = Path.Combine(filesDir, rootId, PackageConstants.UpdaterFolder);
             Directory.CreateDirectory(updaterStage);
             var cfgPath = Path.Combine(updaterStage, UpdaterLocalConfig.FileName);
             WriteUpdaterConfig(project, cfgPath);
 
-            var rel = "updater/" + UpdaterLocalConfig.FileName;
+            var rel = PackageConstants.UpdaterFolder + "/" + UpdaterLocalConfig.FileName;
             var pkg = $"{PackageConstants.FilesFolder}/{rootId}/{rel}";
             manifest.Files.Add(new PackageFile
             {

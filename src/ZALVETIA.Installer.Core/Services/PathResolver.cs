@@ -3,7 +3,7 @@ using ZALVETIA.Installer.Core.Models;
 
 namespace ZALVETIA.Installer.Core.Services;
 
-/// <summary>PathMgr-style [Token] expansion for install paths.</summary>
+/// <summary>Windows Installer-style [Token] expansion for install paths.</summary>
 public sealed class PathResolver
 {
     private static readonly Regex TokenRegex = new(@"\[(?<name>[^\]]+)\]", RegexOptions.Compiled);
